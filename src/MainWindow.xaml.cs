@@ -34,8 +34,9 @@ public partial class MainWindow : Window
 	public MainWindow()
 	{
 		InitializeComponent();
+		string? settingsError = null;
 		try { settings = PlayerSettings.Load(); }
-		catch (Exception ex) { settings = new PlayerSettings(); Detail.Text = "Saved settings could not be read. " + ex.Message; }
+		catch (Exception ex) { settings = new PlayerSettings(); settingsError = "Saved settings could not be read. " + ex.Message; }
 		Port.Text = settings.Port.ToString(CultureInfo.InvariantCulture);
 		Payload.Text = settings.DynamicPayload.ToString(CultureInfo.InvariantCulture);
 		// Any stored rate other than 44100 selects 48 kHz.
@@ -43,6 +44,8 @@ public partial class MainWindow : Window
 		// Index is channels minus one: 1 selects Mono, 2 selects Stereo.
 		Channels.SelectedIndex = settings.DynamicChannels - 1;
 		RefreshDevices();
+		// RefreshDevices writes Detail in every branch, so the settings error is shown after it.
+		if (settingsError is not null) Detail.Text = settingsError;
 		UpdateLicence();
 		timer.Tick += (_, _) => UpdateReceiver();
 		timer.Start();

@@ -130,8 +130,8 @@ internal sealed class RtpAudioBuffer(AudioFormat format) : IWaveProvider
             {
                 // The sample is widened to int first, so -32768 gives 32768 and the peak can reach
                 // exactly 1.0.
-                int left = Math.Abs(BinaryPrimitives.ReadInt16LittleEndian(destination[index..]));
-                int right = format.Channels == 1 ? left : Math.Abs(BinaryPrimitives.ReadInt16LittleEndian(destination[(index + 2)..]));
+                int left = Math.Abs((int)BinaryPrimitives.ReadInt16LittleEndian(destination[index..]));
+                int right = format.Channels == 1 ? left : Math.Abs((int)BinaryPrimitives.ReadInt16LittleEndian(destination[(index + 2)..]));
                 leftPeak = Math.Max(leftPeak, left); rightPeak = Math.Max(rightPeak, right);
             }
         }

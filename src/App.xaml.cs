@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Galvonix.RtpPlay;
+
+public partial class App : Application
+{
+}
