@@ -85,7 +85,7 @@ sealed class RtpReceiver : IAsyncDisposable
 			var buffer = activeBuffer?.Snapshot() ?? default;
 			// Counts as receiving only if a packet arrived within the last 750 ms.
 			bool receiving = lastPacket is not 0 && Environment.TickCount64 - lastPacket < 750;
-			return new(error is null ? receiving ? "Receiving" : "Waiting for RTP" : "Error", error ?? (receiving ? stream ?? "" : ignored > 0 ? "UDP received. Check the RTP payload type and format." : "No supported RTP audio received yet."), receiving ? format : null, receiving ? buffer.Item1 : 0.0, receiving ? buffer.Item2 : 0.0, received, ignored, buffer.Item3, buffer.Item4, buffer.Item5);
+			return new(error is null ? receiving ? "Receiving" : "Waiting for RTP" : "Error", error ?? (receiving ? stream ?? "" : ignored > 0 ? "UDP received. Check the RTP payload type and format." : "No supported RTP audio received yet."), receiving ? format : null, receiving ? buffer.Left : 0.0, receiving ? buffer.Right : 0.0, received, ignored, buffer.Missing, buffer.Late, buffer.Duplicates);
 		}
 	}
 
