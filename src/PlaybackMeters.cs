@@ -91,7 +91,7 @@ public sealed class PlaybackMeters : FrameworkElement
         drawing.DrawRoundedRectangle(Trough, null, new(TrackLeft, top, trackWidth, TrackHeight), 7, 7);
         // Each segment is drawn 2 px narrower than its cell, which leaves the spacing between
         // segments.
-        double left = TrackLeft + 5, cellWidth = Math.Max(0, trackWidth - 10) / SegmentCount, gap = Math.Max(0, cellWidth - 2);
+        double left = TrackLeft + 5, cellWidth = Math.Max(0, trackWidth - 10) / SegmentCount, segmentWidth = Math.Max(0, cellWidth - 2);
         // For example, -30 dBFS lights ceil(30 × 36 / 60) = 18 segments, and -60 lights none.
         int lit = (int)Math.Ceiling((channel.Level + 60) * SegmentCount / 60.0);
         for (int segment = 0; segment < SegmentCount; segment++)
@@ -99,7 +99,7 @@ public sealed class PlaybackMeters : FrameworkElement
             // This is the segment's upper edge. Each segment covers 60 / 36 ≈ 1.67 dB.
             double db = -60 + (segment + 1) * 60.0 / SegmentCount;
             Brush brush = segment >= lit ? Off : db >= -3 ? Red : db >= -12 ? Yellow : db >= -25 ? Lime : Green;
-            drawing.DrawRoundedRectangle(brush, null, new(left + segment * cellWidth, top + 5, gap, 27), 2, 2);
+            drawing.DrawRoundedRectangle(brush, null, new(left + segment * cellWidth, top + 5, segmentWidth, 27), 2, 2);
         }
         if (channel.Peak > -60)
         {
