@@ -72,13 +72,13 @@ public sealed class PlaybackMeters : FrameworkElement
         DrawChannel(drawing, left, mono ? "M" : "L", 0, trackWidth);
         if (!mono) DrawChannel(drawing, right, "R", 49, trackWidth);
         // 86 is the bottom of the R track, which starts at 49 and is 37 tall.
-        double y = (mono ? TrackHeight : 86) + RowSpacing, left1 = TrackLeft + 5, scaleWidth = Math.Max(0, trackWidth - 10);
-        drawing.DrawLine(Axis, new(left1, y), new(left1 + scaleWidth, y));
+        double y = (mono ? TrackHeight : 86) + RowSpacing, scaleLeft = TrackLeft + 5, scaleWidth = Math.Max(0, trackWidth - 10);
+        drawing.DrawLine(Axis, new(scaleLeft, y), new(scaleLeft + scaleWidth, y));
         for (int index = 0; index < ScaleLabels.Length; index++)
         {
             // Labels sit at the same ends of the span the segments and peak line use, 5 px in from
             // each track edge.
-            double x = left1 + index * scaleWidth / (ScaleLabels.Length - 1);
+            double x = scaleLeft + index * scaleWidth / (ScaleLabels.Length - 1);
             drawing.DrawLine(Axis, new(x, y), new(x, y + 4));
             DrawLabel(drawing, ScaleLabels[index], x, y + RowSpacing, Scale, 10, ScaleFont);
         }
